@@ -511,7 +511,7 @@ namespace LicenseValidator
                     {
                         AskUnlockingCodeForm AskUnlockingCodeForm = new AskUnlockingCodeForm();
 
-                        AskUnlockingCodeForm.prodId = checked_productId;
+                        AskUnlockingCodeForm.prodId = Math.Max(checked_productId, 0);
                         AskUnlockingCodeForm.serialNumber = checked_serialNumber;
                         AskUnlockingCodeForm.unlockingCode = checked_unlockingCode;
 
