@@ -70,13 +70,13 @@ namespace LicenseValidator.Tests
         }
 
         [Fact]
-        public void UnknownSerialNumberGivesCommFailed()
+        public async Task UnknownSerialNumberGivesCommFailed()
         {
             Task<string> request = Answer("<html>ISFOUND:FALSE<br></html>");
 
             Assert.Equal(IsActiveStatCodes.statCommFailed, protection.CheckIsActiveSN());
             Assert.Matches("^POST \\S*IsActive\\.asp\\S* HTTP/1\\.1\nprodId=1&serialNo=" + protection.checked_serialNumber
-                + "&installationId=" + protection.checked_installationID + "&instanceId=[0-9a-f-]{36}\n$", request.Result);
+                + "&installationId=" + protection.checked_installationID + "&instanceId=[0-9a-f-]{36}\n$", await request);
         }
 
         [Fact]
