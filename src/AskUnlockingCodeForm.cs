@@ -65,8 +65,8 @@ namespace LicenseValidator
         private void AskUnlockingCodeForm_Load(object sender, EventArgs e)
         {
             // The installation ID is the disk serial shown as an unsigned decimal.
-            uint w = VSDSupport.General.GetHDSerialNumber();
-            textBox_InstallationID.Text = w.ToString();
+            uint installationID = VSDSupport.General.GetHDSerialNumber();
+            textBox_InstallationID.Text = installationID.ToString();
 
             // The item order fixes the product numbering: the selected index is sent as prodId in
             // every web request, so inserting or reordering items changes what those requests
